@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace CarModelSystem {
+    public class LODLevelPointer : MonoBehaviour {
+        public int min;
+        public int max;
+
+    }
+}
