@@ -65,7 +65,7 @@ namespace CarModelSystem
 
                 if (CarBodyPart.TryFindMasterMaterialType(r, out var type, out var lodMax))
                 {
-                    if (Data.CarModelConfig.config.TryGetMasterMaterial(type, out var masterMaterial) && masterMaterial != null)
+                    if (Data.CarModelConfig.config.TryGetMasterMaterial(type, out Material masterMaterial) && masterMaterial != null)
                     {
                         r.sharedMaterial = masterMaterial;
                     }

@@ -216,7 +216,7 @@ namespace CarModelSystem
                     continue;
                 }
 
-                if (CarModelConfig.config.TryGetMasterMaterial(type, out var masterMaterial) && masterMaterial != null)
+                if (CarModelConfig.config.TryGetMasterMaterial(type, out Material masterMaterial) && masterMaterial != null)
                 {
                     r.sharedMaterial = masterMaterial;
                 }
@@ -240,7 +240,7 @@ namespace CarModelSystem
                 return;
             }
 
-            if (CarModelConfig.config.TryGetMasterMaterial(type, out var masterMaterial) && masterMaterial != null)
+            if (CarModelConfig.config.TryGetMasterMaterial(type, out Material masterMaterial) && masterMaterial != null)
             {
                 r.sharedMaterial = masterMaterial;
             }

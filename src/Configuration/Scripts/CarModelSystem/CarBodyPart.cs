@@ -205,7 +205,7 @@ namespace CarModelSystem
 				renderer.motionVectorGenerationMode = CarModelConfig.config.motionVectorMode;
 				if (TryFindMasterMaterialType(renderer, out var materialType, out var maxLodLevel))
 				{
-					if (CarModelConfig.config.TryGetMasterMaterial(materialType, out var material) && material != null)
+					if (CarModelConfig.config.TryGetMasterMaterial(materialType, out Material material) && material != null)
 					{
 						renderer.sharedMaterial = material;
 					}

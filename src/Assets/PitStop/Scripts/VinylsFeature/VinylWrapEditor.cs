@@ -253,7 +253,7 @@ namespace VinylSystem
                 return;
             }
             
-            if (index < 0 || index > m_livery.layers.Count)
+            if (index < 0 || index >= m_livery.layers.Count)
             {
                 throw new System.Exception("index is out of range.");
             }

@@ -869,7 +869,7 @@ namespace VinylSystem
             block.SetFloat(VinylSystemConfig.PassThroughPropertyIDs[index], layer.isPassThrough ? 1.0f : 0.0f);
             block.SetFloat(VinylSystemConfig.ClipMaskShiftPropertyIDs[index], layer.clipMaskShift);
 
-            for (int i = 0; i < layer.colors.Length; i++)
+            for (int i = 0; layer.colors != null && i < layer.colors.Length; i++)
             {
                 var paintIndex = layer.materialProps[i];
                 var paint = VinylSystemConfig.config.vinylPaint[paintIndex];

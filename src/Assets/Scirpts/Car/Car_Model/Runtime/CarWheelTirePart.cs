@@ -58,7 +58,7 @@ namespace CarModelSystem {
                 UnityEngine.Object.Destroy(tireMesh);
             }
 
-            material.Dispose();
+            material?.Dispose();
             GC.SuppressFinalize(this);
         }
 
@@ -111,6 +111,9 @@ namespace CarModelSystem {
 
         public void Complete() {
             tireTransform?.gameObject.SetActive(true);
+        }
+
+        public void Reload() {
         }
 
         public void SetupTireDeformation(bool hasContact, Vector3 patchCnt, Vector3 latDeformVec, Vector3 longDeformVec, Plane vertDeformPlane) {
