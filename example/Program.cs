@@ -66,7 +66,7 @@ public static class Program
 
         var block = new MaterialPropertyBlock();
         car.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "body_shell").GetPropertyBlock(block, 0);
-        Console.WriteLine($"Body colour: {block.GetColor(Shader.PropertyToID("_Color"))}, paint params {block.GetVector(Shader.PropertyToID("_PaintParams"))}, livery {block.GetTexture(Shader.PropertyToID("_LiveryTex"))}");
+        Console.WriteLine($"Body colour: {block.GetColor(Shader.PropertyToID("_Color"))}, paint params {block.GetVector(Shader.PropertyToID("_PaintParams"))}, livery texture {((Texture2D)block.GetTexture(Shader.PropertyToID("_LiveryTex"))).format}");
         car.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "lights_front").GetPropertyBlock(block, 0);
         Console.WriteLine($"Lights: {block.GetVector(Shader.PropertyToID("_Lights"))}, turning {block.GetFloat(Shader.PropertyToID("_Turning"))}");
 

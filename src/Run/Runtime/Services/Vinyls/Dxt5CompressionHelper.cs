@@ -24,7 +24,7 @@ namespace Dxt5GpuCompression
         public const int CBufferIntCount = 4;
 
         // For each 8-bit value, the pair (max, min) of 5-bit and of 6-bit endpoints whose 2/3-1/3 interpolation,
-        // the colour that a single-colour DXT block gives, comes closest to it.
+        // the colour that a single-colour DXT block gives, comes closest to it; of equally close pairs, the nearest endpoints.
         public static (ComputeBuffer, ComputeBuffer) BuildDxtTables()
         {
             return (BuildMatchTable(5), BuildMatchTable(6));
@@ -41,15 +41,16 @@ namespace Dxt5GpuCompression
             var table = new uint[256 * 2];
             for (int value = 0; value < 256; value++)
             {
-                var bestError = int.MaxValue;
+                var bestScore = int.MaxValue;
                 for (int max = 0; max < size; max++)
                 {
                     for (int min = 0; min < size; min++)
                     {
-                        var error = Math.Abs((2 * Expand(max, bits) + Expand(min, bits)) / 3 - value);
-                        if (error < bestError)
+                        int maxValue = Expand(max, bits), minValue = Expand(min, bits);
+                        var score = Math.Abs((2 * maxValue + minValue) / 3 - value) * 256 + Math.Abs(maxValue - minValue);
+                        if (score < bestScore)
                         {
-                            bestError = error;
+                            bestScore = score;
                             table[value * 2] = (uint)max;
                             table[value * 2 + 1] = (uint)min;
                         }
