@@ -62,7 +62,7 @@ public static class Program
 
     static void Report(CarModel car)
     {
-        Console.WriteLine("Parts: " + string.Join(", ", car.GetComponentsInChildren<MeshRenderer>().Select(r => r.name)));
+        Console.WriteLine("Parts: " + string.Join(", ", car.GetComponentsInChildren<MeshRenderer>().GroupBy(r => r.name).Select(g => $"{g.Count()} {g.Key}")));
 
         var block = new MaterialPropertyBlock();
         car.GetComponentsInChildren<MeshRenderer>().First(r => r.name == "body_shell").GetPropertyBlock(block, 0);

@@ -7,7 +7,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
+    public enum MotionVectorGenerationMode { Object, ForceNoMotion }
     public enum TextureFormat { RGBA32 = 4, DXT5 = 12 }
 
     public class Mesh : Object
@@ -21,8 +21,7 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
-        public Vector4[] tangents => (Vector4[])m_tangents.Clone();
+        public Vector3[] normals { set => m_normals = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
         public int[] triangles { get => (int[])m_triangles.Clone(); set => m_triangles = (int[])value.Clone(); }
 
@@ -137,7 +136,6 @@ namespace UnityEngine
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => SetPropertyBlock(properties, -1);
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => m_blocks[materialIndex] = properties?.Copy();
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => GetPropertyBlock(properties, -1);
 
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {
@@ -219,11 +217,8 @@ namespace UnityEngine
         public void SetColor(int nameID, Color value) => m_properties.SetColor(nameID, value);
         public void SetFloat(int nameID, float value) => m_properties.SetFloat(nameID, value);
         public void SetVector(int nameID, Vector4 value) => m_properties.SetVector(nameID, value);
-        public void SetTexture(int nameID, Texture value) => m_properties.SetTexture(nameID, value);
         public Color GetColor(int nameID) => m_properties.GetColor(nameID);
-        public float GetFloat(int nameID) => m_properties.GetFloat(nameID);
         public Vector4 GetVector(int nameID) => m_properties.GetVector(nameID);
-        public Texture GetTexture(int nameID) => m_properties.GetTexture(nameID);
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
@@ -423,7 +418,6 @@ namespace UnityEngine
             m_data = new byte[count * stride];
         }
 
-        public bool IsValid() => m_data != null;
         public void SetData(Array data) => Buffer.BlockCopy(data, 0, m_data, 0, Math.Min(Buffer.ByteLength(data), m_data.Length));
         public void GetData(Array data) => Buffer.BlockCopy(m_data, 0, data, 0, Math.Min(Buffer.ByteLength(data), m_data.Length));
         public void Release() => m_data = null;
@@ -443,7 +437,7 @@ namespace UnityEngine.Experimental.Rendering
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public struct RenderTargetBinding
     {
@@ -468,8 +462,6 @@ namespace UnityEngine.Rendering
 
         public static implicit operator RenderTargetIdentifier(int nameID) => new RenderTargetIdentifier(nameID);
         public static implicit operator RenderTargetIdentifier(Texture texture) => new RenderTargetIdentifier(texture);
-        public static bool operator ==(RenderTargetIdentifier lhs, RenderTargetIdentifier rhs) => lhs.Equals(rhs);
-        public static bool operator !=(RenderTargetIdentifier lhs, RenderTargetIdentifier rhs) => !lhs.Equals(rhs);
         public bool Equals(RenderTargetIdentifier other) => m_nameID == other.m_nameID && ReferenceEquals(m_texture, other.m_texture);
         public override bool Equals(object obj) => obj is RenderTargetIdentifier other && Equals(other);
         public override int GetHashCode() => m_nameID;

@@ -5,16 +5,11 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
-        Temp,
-        TempJob,
         Persistent
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory,
         ClearMemory
     }
 
@@ -54,23 +49,12 @@ namespace Unity.Collections
             m_Storage = new NativeStorage<T>(length, length);
         }
 
-        public NativeArray(T[] array, Allocator allocator)
-        {
-            if (array == null)
-            {
-                throw new ArgumentNullException(nameof(array));
-            }
-            m_Storage = new NativeStorage<T>(array.Length, array.Length);
-            Array.Copy(array, m_Storage.items, array.Length);
-        }
-
         internal NativeArray(NativeStorage<T> storage)
         {
             m_Storage = storage;
         }
 
         public int Length => m_Storage == null ? 0 : m_Storage.length;
-        public bool IsCreated => m_Storage != null;
 
         public T this[int index]
         {
@@ -133,8 +117,6 @@ namespace Unity.Collections
         }
 
         public int Length => Storage.length;
-        public int Capacity => Storage.items.Length;
-        public bool IsCreated => m_Storage != null;
 
         private NativeStorage<T> Storage
         {
@@ -158,15 +140,6 @@ namespace Unity.Collections
                     throw new IndexOutOfRangeException($"Index {index} is out of range of '{s.length}' Length.");
                 }
                 return s.items[index];
-            }
-            set
-            {
-                NativeStorage<T> s = Storage;
-                if ((uint)index >= (uint)s.length)
-                {
-                    throw new IndexOutOfRangeException($"Index {index} is out of range of '{s.length}' Length.");
-                }
-                s.items[index] = value;
             }
         }
 

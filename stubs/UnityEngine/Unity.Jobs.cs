@@ -17,13 +17,10 @@ namespace Unity.Jobs
     // Jobs run synchronously when scheduled, so every handle is already complete.
     public struct JobHandle
     {
-        public bool IsCompleted => true;
-
         public void Complete()
         {
         }
 
-        public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1) => default;
         public static JobHandle CombineDependencies(JobHandle job0, JobHandle job1, JobHandle job2) => default;
     }
 
@@ -34,11 +31,6 @@ namespace Unity.Jobs
             dependsOn.Complete();
             jobData.Execute();
             return default;
-        }
-
-        public static void Run<T>(this T jobData) where T : struct, IJob
-        {
-            jobData.Execute();
         }
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for Unity's Unity.Mathematics types: a plain working replacement, not Unity's code.
 using System;
 using System.Diagnostics.CodeAnalysis;
-using System.Globalization;
 
 namespace Unity.Mathematics
 {
@@ -16,19 +15,9 @@ namespace Unity.Mathematics
             this.y = y;
         }
 
-        public static int2 operator +(int2 a, int2 b) => new int2(a.x + b.x, a.y + b.y);
-        public static int2 operator +(int2 a, int b) => new int2(a.x + b, a.y + b);
-        public static int2 operator -(int2 a, int2 b) => new int2(a.x - b.x, a.y - b.y);
-        public static int2 operator -(int2 a, int b) => new int2(a.x - b, a.y - b);
-        public static int2 operator *(int2 a, int2 b) => new int2(a.x * b.x, a.y * b.y);
-        public static int2 operator *(int2 a, int b) => new int2(a.x * b, a.y * b);
-        public static int2 operator /(int2 a, int2 b) => new int2(a.x / b.x, a.y / b.y);
-        public static int2 operator /(int2 a, int b) => new int2(a.x / b, a.y / b);
         public static float2 operator /(int2 lhs, float rhs) => new float2(lhs.x / rhs, lhs.y / rhs);
 
         public static implicit operator float2(int2 v) => new float2(v.x, v.y);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "int2({0}, {1})", x, y);
     }
 
     public struct float2
@@ -42,18 +31,9 @@ namespace Unity.Mathematics
             this.y = y;
         }
 
-        public static float2 operator +(float2 a, float2 b) => new float2(a.x + b.x, a.y + b.y);
-        public static float2 operator +(float2 a, float b) => new float2(a.x + b, a.y + b);
-        public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
-        public static float2 operator -(float2 a, float b) => new float2(a.x - b, a.y - b);
-        public static float2 operator *(float2 a, float2 b) => new float2(a.x * b.x, a.y * b.y);
-        public static float2 operator *(float2 a, float b) => new float2(a.x * b, a.y * b);
         public static float2 operator /(float2 a, float2 b) => new float2(a.x / b.x, a.y / b.y);
-        public static float2 operator /(float2 a, float b) => new float2(a.x / b, a.y / b);
 
         public static explicit operator int2(float2 v) => new int2((int)v.x, (int)v.y);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "float2({0}f, {1}f)", x, y);
     }
 
     public struct int4
@@ -84,17 +64,6 @@ namespace Unity.Mathematics
                     default: throw new IndexOutOfRangeException("Invalid int4 index.");
                 }
             }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    case 3: w = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid int4 index.");
-                }
-            }
         }
     }
 
@@ -105,14 +74,6 @@ namespace Unity.Mathematics
         public float z;
         public float w;
 
-        public float4(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
-
         public float4(float2 xy, float2 zw)
         {
             x = xy.x;
@@ -122,7 +83,6 @@ namespace Unity.Mathematics
         }
 
         public static implicit operator UnityEngine.Vector4(float4 v) => new UnityEngine.Vector4(v.x, v.y, v.z, v.w);
-        public static implicit operator float4(UnityEngine.Vector4 v) => new float4(v.x, v.y, v.z, v.w);
     }
 
     public struct int4x2
@@ -155,13 +115,8 @@ namespace Unity.Mathematics
     public static class math
 #pragma warning restore CS8981
     {
-        public static float ceil(float x) => MathF.Ceiling(x);
         public static float2 ceil(float2 x) => new float2(MathF.Ceiling(x.x), MathF.Ceiling(x.y));
         public static int max(int x, int y) => x > y ? x : y;
         public static int2 max(int2 x, int2 y) => new int2(max(x.x, y.x), max(x.y, y.y));
-        public static float max(float x, float y) => MathF.Max(x, y);
-        public static int min(int x, int y) => x < y ? x : y;
-        public static int2 min(int2 x, int2 y) => new int2(min(x.x, y.x), min(x.y, y.y));
-        public static float min(float x, float y) => MathF.Min(x, y);
     }
 }
