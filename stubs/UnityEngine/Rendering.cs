@@ -21,7 +21,8 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { set => m_normals = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])value.Clone(); }
+        public Vector4[] tangents => (Vector4[])m_tangents.Clone();
         public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])value.Clone(); }
         public int[] triangles { get => (int[])m_triangles.Clone(); set => m_triangles = (int[])value.Clone(); }
 
