@@ -9,11 +9,12 @@ using Xunit;
 
 public class CarAssemblyTests : CarScene
 {
-    [Fact]
-    public void PartLoadedBeforeTheBodyAppearsInTheBodysRootOnceAllAreLoaded()
+    [Theory]
+    [InlineData("spoiler", "body")]
+    [InlineData("body", "spoiler")]
+    public void PartLoadedBeforeTheBodyAppearsInTheBodysRootOnceAllAreLoaded(string first, string second)
     {
-        car.LoadPart("spoiler", "wing");
-        car.LoadPart("body", "coupe");
+        Load(first, second);
         Assert.True(car.IsCarPartsLoading);
         Frames(1);
         Assert.DoesNotContain(car.GetComponentsInChildren<Renderer>(true), r => r.name == "body_shell");
@@ -24,6 +25,8 @@ public class CarAssemblyTests : CarScene
         Assert.Equal("spoiler_root", wing.transform.parent.parent.name);
         Assert.True(wing.gameObject.activeInHierarchy);
         Assert.True(Renderer("body_shell").gameObject.activeInHierarchy);
+        CarModelConfig.config.TryGetMasterMaterial("body", out Material body);
+        Assert.Same(body, wing.sharedMaterial);
     }
 
     [Fact]
@@ -302,7 +305,9 @@ public class ShadowAndSuspensionTests : CarScene
     [Fact]
     public void SuspensionRigFollowsItsTargetAndTheHubs()
     {
-        LoadNow("body", "tire", "suspension");
+        Load("body", "tire", "suspension");
+        Frames(2);
+        Assert.False(car.IsCarPartsLoading);
         var vehicle = car.transform.parent;
         var rig = car.GetComponentInChildren<CarSuspensionRigging>();
         Transform Rig(string name) => rig.transform.Find(name);
@@ -323,5 +328,11 @@ public class ShadowAndSuspensionTests : CarScene
         Renderer("suspension_arms").enabled = true;
         Frames(1);
         Assert.True(constraints.enabled);
+
+        LoadNow("body");
+        rig = car.GetComponentInChildren<CarSuspensionRigging>();
+        car.carWheels[0].physicalTransform.position += Vector3.up * 0.05f;
+        Frames(1);
+        Near(car.carWheels[0].stubAxle.position, Rig("hub_fl").position);
     }
 }

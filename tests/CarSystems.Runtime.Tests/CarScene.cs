@@ -35,6 +35,12 @@ public abstract class CarScene : IDisposable
     protected void LoadNow(params string[] types)
     {
         CarModelSystem.Data.CarModelConfig.config.asyncLoading = false;
+        Load(types);
+    }
+
+    // Asks for each part in this order, loaded as the config says.
+    protected void Load(params string[] types)
+    {
         var assets = new Dictionary<string, string> { ["body"] = "coupe", ["spoiler"] = "wing", ["suspension"] = "coupe", ["blobshadow"] = "round", ["tire"] = "sport", ["rim"] = "fivespoke", ["rotor"] = "vented", ["caliper"] = "twin" };
         foreach (var type in types)
         {

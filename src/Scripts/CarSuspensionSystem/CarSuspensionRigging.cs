@@ -28,7 +28,7 @@ namespace CarSuspensionSystem
 			m_hubConnectors = new List<CarSuspensionHubConnector>();
 			m_carModel = carModel;
 			m_target = target;
-			m_constraints = GetComponentInChildren<CarSuspensionConstraints>();
+			m_constraints = GetComponentInChildren<CarSuspensionConstraints>(true);
 			Configure();
 		}
 

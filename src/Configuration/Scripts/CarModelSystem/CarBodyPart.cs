@@ -68,6 +68,10 @@ namespace CarModelSystem
 			BodyObjects workObjects = m_intermediateState ? m_intermediateObjects : m_instanceObjects;
 			Cleanup(ref workObjects);
 			Instantiate(m_reference, ref workObjects);
+			for (int i = 0; i < workObjects.objectArray.Length; i++)
+			{
+				Initialize(workObjects.objectArray[i]);
+			}
 			if (m_intermediateState)
 			{
 				for (int i = 0; i < m_intermediateObjects.objectArray.Length; i++)
@@ -191,7 +195,7 @@ namespace CarModelSystem
 						carComponentPart.typeID = new TypeID(transform.name.Substring(0, rootIndex));
 					}
 				}
-				Renderer[] cmponents = bodyObject.GetComponentsInChildren<Renderer>();
+				Renderer[] cmponents = bodyObject.GetComponentsInChildren<Renderer>(true);
 				foreach (Renderer renderer in cmponents)
 				{
 					renderer.gameObject.layer = m_layer;
