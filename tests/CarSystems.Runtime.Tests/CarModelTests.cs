@@ -266,6 +266,30 @@ public class WheelTests : CarScene
         Frames(1);
         Assert.True(proxy.enabled);
         Assert.Equal(36f * 0.1f, Block(proxy, -1).GetVector(Id("_AngularVelocity")).magnitude, 3);
+
+        StandIn.RegisterAsset("Wheels/Rim/plain", new GameObject("rim"));
+        car.LoadPart("rim", "plain");
+        Frames(1);
+        Near(new Vector3(-0.8f + 0.075f, 0.44f, 1.3f), wheel.stubAxle.localPosition);
+        Assert.Null(wheel.rimPart.capMeshReference);
+    }
+
+    [Fact]
+    public void RightTireMeshIsMirroredWithItsFacesStillOutward()
+    {
+        var reference = Resources.Load<GameObject>("Wheels/Tire/sport").GetComponentInChildren<MeshFilter>().sharedMesh;
+        var left = CarMeshUtility.CreateFittedTireMesh(reference, 18f, 8f, 225f, 50f, false);
+        var right = CarMeshUtility.CreateFittedTireMesh(reference, 18f, 8f, 225f, 50f, true);
+        int Facing(Mesh mesh, int i)
+        {
+            var (v, t) = (mesh.vertices, mesh.triangles);
+            return System.Math.Sign(Vector3.Dot(Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]), mesh.normals[t[i]]));
+        }
+
+        for (var i = 0; i < reference.triangles.Length; i += 3)
+        {
+            Assert.Equal(Facing(left, i), Facing(right, i));
+        }
     }
 
     [Fact]

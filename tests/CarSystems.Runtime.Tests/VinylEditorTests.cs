@@ -116,6 +116,13 @@ public class VinylEditorTests : CarScene
         Assert.Null(editor.DuplicateEditingLayer());
         Assert.Empty(car.livery.layers);
         Assert.Equal(new[] { "No editing livery. Call StartEditLivery before", "No editing livery. Call StartEditLivery before", "No editing livery. Call StartEditLivery before", "No editing layer. Call StartEditLayer before", "No editing layer. Call StartEditLayer before" }, errors);
+
+        editor.StartEditLayer(editor.CreateNewLayer(1));
+        editor.ReplaceAllLayers(new List<VinylLayer> { new VinylLayer() });
+        Assert.False(editor.isLayerEditing);
+        editor.StartEditLayer(editor.GetLayer(0));
+        editor.CompleteEditLivery();
+        Assert.False(editor.isLayerEditing);
     }
 
     [Fact]

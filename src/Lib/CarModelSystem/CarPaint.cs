@@ -252,7 +252,7 @@ namespace CarModelSystem
         /// <returns>true=等しい</returns>
         public override bool Equals(object obj)
         {
-            return (CarPaintColor)obj == this;
+            return ((Vector4)this).Equals((Vector4)(CarPaintColor)obj);
         }
 
         /// <summary>

@@ -34,6 +34,7 @@ namespace CarSuspensionSystem
 
 		public void Configure()
 		{
+			m_hubConnectors.Clear();
 			SetAxisTargetPosition(CarWheelID.FrontAxle, m_target.frontAxisTarget);
 			SetAxisTargetPosition(CarWheelID.RearAxle, m_target.rearAxisTarget);
 

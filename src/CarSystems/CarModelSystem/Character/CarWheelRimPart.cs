@@ -48,6 +48,9 @@ namespace CarModelSystem
         public void Complete()
         {
             Destroy(m_rimTransform);
+            capTransform = null;
+            capMeshReference = null;
+            m_rimOffset = 0f;
 
             if (!Instantiate(m_reference, m_wheelModel.spacer, true, out var transform))
             {

@@ -65,7 +65,7 @@ namespace CarModelSystem
 				Vector3 rearRightPosition = m_wheelArray[3].stubAxle.localPosition;
 
 				float positionX = (frontLEfPosition.x + frontRightPosition.x) * 0.5F;
-				float positionY = (frontLEfPosition.y + frontLEfPosition.y) * 0.5F;
+				float positionY = (frontLEfPosition.y + frontRightPosition.y + rearLeftPosition.y + rearRightPosition.y) * 0.25F;
 				float positionZ = (frontLEfPosition.z + rearLeftPosition.z) * 0.5F;
 
 				float scaleX = Mathf.Min(frontRightPosition.x - frontLEfPosition.x, rearRightPosition.x - rearLeftPosition.x) * 1.6666666F;

@@ -53,6 +53,7 @@ namespace VinylSystem
 
         public void CompleteEditLivery()
         {
+            CompleteEditLayer();
             m_carModel = null;
             
             if (m_colliderInstance != null)
@@ -168,6 +169,11 @@ namespace VinylSystem
                 return;
             }
             
+            if (isLayerEditing)
+            {
+                CompleteEditLayer();
+            }
+
             m_livery.RemoveAllLayers();
             m_livery.AddLayers(layers);
         }

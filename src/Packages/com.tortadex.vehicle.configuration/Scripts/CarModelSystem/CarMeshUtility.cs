@@ -66,7 +66,15 @@ namespace CarModelSystem
 			m.name = refMesh.name;
 			m.SetVertices(VerticesPool);
 			m.SetNormals(normals);
-			m.triangles = refMesh.triangles;
+			var triangles = refMesh.triangles;
+			if (isRightTire)
+			{
+				for (int i = 0; i + 2 < triangles.Length; i += 3)
+				{
+					(triangles[i + 1], triangles[i + 2]) = (triangles[i + 2], triangles[i + 1]);
+				}
+			}
+			m.triangles = triangles;
 			m.uv = refMesh.uv;
 			m.RecalculateBounds();
 			m.RecalculateTangents();

@@ -835,13 +835,10 @@ namespace VinylSystem
             var defaultLen = defaultData.Length;
             if (data == null || data.Length != defaultData.Length)
             {
-                if (defaultLen > dataLen)
+                result = new T[defaultLen];
+                for (int i = 0; i < defaultLen; i++)
                 {
-                    result = new T[defaultLen];
-                    for (int i = 0; i < defaultLen; i++)
-                    {
-                        result[i] = (i < dataLen) ? data[i] : defaultData[i];
-                    }
+                    result[i] = (i < dataLen) ? data[i] : defaultData[i];
                 }
                 return true;
             }
