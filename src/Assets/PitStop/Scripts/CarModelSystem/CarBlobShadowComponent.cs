@@ -59,17 +59,17 @@ namespace CarModelSystem
 		{
 			if (m_blobShadow != null)
 			{
-				Vector3 frontLEfPosition = m_wheelArray[0].stubAxle.localPosition;
+				Vector3 frontLeftPosition = m_wheelArray[0].stubAxle.localPosition;
 				Vector3 frontRightPosition = m_wheelArray[1].stubAxle.localPosition;
 				Vector3 rearLeftPosition = m_wheelArray[2].stubAxle.localPosition;
 				Vector3 rearRightPosition = m_wheelArray[3].stubAxle.localPosition;
 
-				float positionX = (frontLEfPosition.x + frontRightPosition.x) * 0.5F;
-				float positionY = (frontLEfPosition.y + frontRightPosition.y + rearLeftPosition.y + rearRightPosition.y) * 0.25F;
-				float positionZ = (frontLEfPosition.z + rearLeftPosition.z) * 0.5F;
+				float positionX = (frontLeftPosition.x + frontRightPosition.x) * 0.5F;
+				float positionY = (frontLeftPosition.y + frontRightPosition.y + rearLeftPosition.y + rearRightPosition.y) * 0.25F;
+				float positionZ = (frontLeftPosition.z + rearLeftPosition.z) * 0.5F;
 
-				float scaleX = Mathf.Min(frontRightPosition.x - frontLEfPosition.x, rearRightPosition.x - rearLeftPosition.x) * 1.6666666F;
-				float scaleZ = (frontLEfPosition.z - rearLeftPosition.z) * 1.9025877F;
+				float scaleX = Mathf.Min(frontRightPosition.x - frontLeftPosition.x, rearRightPosition.x - rearLeftPosition.x) * 1.6666666F;
+				float scaleZ = (frontLeftPosition.z - rearLeftPosition.z) * 1.9025877F;
 				float scaleY = m_wheelArray[0].totalRadius + m_wheelArray[1].totalRadius + m_wheelArray[2].totalRadius + m_wheelArray[3].totalRadius;
 				scaleY *= 0.5F;
 

@@ -195,12 +195,12 @@ namespace CarModelSystem
 						carComponentPart.typeID = new TypeID(transform.name.Substring(0, rootIndex));
 					}
 				}
-				Renderer[] cmponents = bodyObject.GetComponentsInChildren<Renderer>(true);
-				foreach (Renderer renderer in cmponents)
+				Renderer[] components = bodyObject.GetComponentsInChildren<Renderer>(true);
+				foreach (Renderer renderer in components)
 				{
 					renderer.gameObject.layer = m_layer;
 				}
-				objects.rendererList.AddRange(cmponents);
+				objects.rendererList.AddRange(components);
 				objects.materialRecivierList.UnionWith(bodyObject.GetComponentsInChildren<MaterialPropertyBlockRecivier>(true));
 			}
 			for (int i = 0; i < objects.rendererList.Count; i++)
@@ -242,12 +242,12 @@ namespace CarModelSystem
 			Dictionary<Renderer, Vector2Int> lodByRenderer = new Dictionary<Renderer, Vector2Int>();
 			for (int i = 0; i < lods.Length; i++)
 			{
-				Renderer[] cmponents = lods[i].renderers;
-				for (int j = 0; j < cmponents.Length; j++)
+				Renderer[] components = lods[i].renderers;
+				for (int j = 0; j < components.Length; j++)
 				{
-					if (cmponents[j] != null)
+					if (components[j] != null)
 					{
-						lodByRenderer[cmponents[j]] = new Vector2Int(i, (i != lods.Length - 1) ? i : cullLOD);
+						lodByRenderer[components[j]] = new Vector2Int(i, (i != lods.Length - 1) ? i : cullLOD);
 					}
 				}
 			}

@@ -140,12 +140,12 @@ namespace CarModelSystem
                             }
                         }
 
-                        var recievedMat = r.gameObject.AddComponent<MaterialPropertyBlockRecivier>();
-                        recievedMat.renderer = r;
-                        recievedMat.masterMaterialType = typeID;
-                        recievedMat.materialIndex = 0;
+                        var receiver = r.gameObject.AddComponent<MaterialPropertyBlockRecivier>();
+                        receiver.renderer = r;
+                        receiver.masterMaterialType = typeID;
+                        receiver.materialIndex = 0;
 
-                        materialRecivierList.Add(recievedMat);
+                        materialRecivierList.Add(receiver);
 
                         if (m_masterMaterials.TryGetBlock(typeID, out MaterialPropertyBlock mpb))
                         {

@@ -26,20 +26,20 @@ namespace CarModelSystem {
             1
              );
 
-            CarPaintColor wowColor1 = CarPaintColor.FromColor(rgbColor1);
+            CarPaintColor hsbColor1 = CarPaintColor.FromColor(rgbColor1);
 
             // keep the previous hue and saturation when the modified color has none.
-            if (wowColor1.h == 0 && color.h != 0) {
-                wowColor1.h = color.h;
+            if (hsbColor1.h == 0 && color.h != 0) {
+                hsbColor1.h = color.h;
             }
-            if (wowColor1.s == 0 && color.s != 0) {
-                wowColor1.s = color.s;
+            if (hsbColor1.s == 0 && color.s != 0) {
+                hsbColor1.s = color.s;
             }
 
             return new CarPaintColor {
-                h = Mathf.Repeat(wowColor1.h + hueShift, 1),
-                s = wowColor1.s * saturationMultiplier + saturationBias,
-                b = wowColor1.b * brightnessMultiplier + brightnessBias,
+                h = Mathf.Repeat(hsbColor1.h + hueShift, 1),
+                s = hsbColor1.s * saturationMultiplier + saturationBias,
+                b = hsbColor1.b * brightnessMultiplier + brightnessBias,
                 a = (rgbColor0.r + rgbColor0.g + rgbColor0.b) * 0.3333f * alphaMultiplier + alphaBias
             };
         }
@@ -51,17 +51,17 @@ namespace CarModelSystem {
             Mathf.Clamp01(rgbColor.b + (addMinusColor.b * 2 - 1)),
             1);
 
-            CarPaintColor wowColor1 = CarPaintColor.FromColor(rgbColor1);
+            CarPaintColor hsbColor1 = CarPaintColor.FromColor(rgbColor1);
 
-            CarPaintColor wowColor2 =
+            CarPaintColor hsbColor2 =
             new CarPaintColor {
-                h = Mathf.Repeat(wowColor1.h + hueShift, 1),
-                s = wowColor1.s * saturationMultiplier + saturationBias,
-                b = wowColor1.b * brightnessMultiplier + brightnessBias,
+                h = Mathf.Repeat(hsbColor1.h + hueShift, 1),
+                s = hsbColor1.s * saturationMultiplier + saturationBias,
+                b = hsbColor1.b * brightnessMultiplier + brightnessBias,
                 a = (rgbColor.r + rgbColor.g + rgbColor.b) * 0.3333f * alphaMultiplier + alphaBias
             };
 
-            Color resultColor = wowColor2.ToColor();
+            Color resultColor = hsbColor2.ToColor();
             resultColor.a = rgbColor.a;
 
             return resultColor;

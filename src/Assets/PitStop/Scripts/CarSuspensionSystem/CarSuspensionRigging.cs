@@ -104,13 +104,13 @@ namespace CarSuspensionSystem
 			}
 		}
 
-		void ChangeHubDistance(CarWheelID axis, Transform axisTrasnform, float distance)
+		void ChangeHubDistance(CarWheelID axis, Transform axisTransform, float distance)
 		{
 			IEnumerable<SuspensionData> wheelDatas = m_suspensionDatas.Where(x => (x.wheelID & axis) != 0);
 			foreach (SuspensionData d in wheelDatas)
 			{
-				Vector3 offset = axisTrasnform.right * distance * (((d.wheelID & CarWheelID.RightSide) != 0) ? +1 : -1);
-				d.hubToSuspensionTransform.position = axisTrasnform.position + offset;
+				Vector3 offset = axisTransform.right * distance * (((d.wheelID & CarWheelID.RightSide) != 0) ? +1 : -1);
+				d.hubToSuspensionTransform.position = axisTransform.position + offset;
 			}
 		}
 

@@ -125,11 +125,11 @@ namespace VinylSystem
 
         #region Vinyl Compression
 
-        private bool _compressVinyls = true;
+        private bool m_compressVinyls = true;
 
         public void EnableVinylCompression(bool on)
         {
-            _compressVinyls = on;
+            m_compressVinyls = on;
             InvalidateBakedVinyls();
         }
 
@@ -148,7 +148,7 @@ namespace VinylSystem
                 if (IsNoNeedProcessing(car))
                     car.livery.FillWithDefaultTextures();
                 else
-                    car.livery.ValidateCompressedResources(_compressVinyls);
+                    car.livery.ValidateCompressedResources(m_compressVinyls);
                 car.ApplyVinylTextures();
             }
         }
@@ -249,7 +249,7 @@ namespace VinylSystem
             {
                 if (RequestCarResources(carModel))
                 {
-                    livery.ValidateCompressedResources(_compressVinyls);
+                    livery.ValidateCompressedResources(m_compressVinyls);
                     BakeCarVinyls(carModel);
                     return true;
                 }
@@ -901,7 +901,7 @@ namespace VinylSystem
                 {
                     if (RequestCarResources(m_editingCarModel, true))
                     {
-                        m_editingCarModel.livery.ValidateCompressedResources(_compressVinyls);
+                        m_editingCarModel.livery.ValidateCompressedResources(m_compressVinyls);
                         BakeCarVinyls(m_editingCarModel);
                     }
                 }
