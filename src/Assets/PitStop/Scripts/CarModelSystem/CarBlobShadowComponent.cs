@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using CarModelSystem.Data;
 using UnityEngine;
 
 namespace CarModelSystem
@@ -68,13 +69,13 @@ namespace CarModelSystem
 				float positionY = (frontLeftPosition.y + frontRightPosition.y + rearLeftPosition.y + rearRightPosition.y) * 0.25F;
 				float positionZ = (frontLeftPosition.z + rearLeftPosition.z) * 0.5F;
 
-				float scaleX = Mathf.Min(frontRightPosition.x - frontLeftPosition.x, rearRightPosition.x - rearLeftPosition.x) * 1.6666666F;
-				float scaleZ = (frontLeftPosition.z - rearLeftPosition.z) * 1.9025877F;
+				float scaleX = Mathf.Min(frontRightPosition.x - frontLeftPosition.x, rearRightPosition.x - rearLeftPosition.x) * CarModelConfig.InvBlobShadowScaleX;
+				float scaleZ = (frontLeftPosition.z - rearLeftPosition.z) * CarModelConfig.InvBlobShadowScaleY;
 				float scaleY = m_wheelArray[0].totalRadius + m_wheelArray[1].totalRadius + m_wheelArray[2].totalRadius + m_wheelArray[3].totalRadius;
 				scaleY *= 0.5F;
 
-				positionX += 0.0F * scaleX;
-				positionZ += 0.0F * scaleZ;
+				positionX += CarModelConfig.BlobShadowPositionX * scaleX;
+				positionZ += CarModelConfig.BlobShadowPositionY * scaleZ;
 
 				Transform xform = m_blobShadow.transform;
 				xform.localPosition = new Vector3(positionX, positionY, positionZ);

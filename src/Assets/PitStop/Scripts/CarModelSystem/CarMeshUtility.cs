@@ -23,7 +23,7 @@ namespace CarModelSystem
 			var normals = NormalsPool;
 			int vertexCount = vertices.Count;
 			Vector3 scaleMask = new Vector3(0, 1, 1);
-			float defaultRimRadius = CarModelConfig.DefaultRimDiameter * 0.0254f * 0.5f;
+			float defaultRimRadius = CarModelConfig.DefaultRimDiameter * CarModelConfig.Inch2Unit * 0.5f;
 			float defaultOuterRadius = defaultRimRadius +
 				CarModelConfig.DefaultTireHeight / 100f * CarModelConfig.DefaultTireWidth / 1000f;
 
@@ -31,8 +31,8 @@ namespace CarModelSystem
 			float scaleZ = rimWidth / CarModelConfig.DefaultRimWidth;
 			float scaleX = tireWidth / CarModelConfig.DefaultTireWidth;
 
-			float outerRadius = rimDiameter * 0.0254f + (tireHeight / 50f) * tireWidth / 1000f;
-			float defaultYZ_Radius = CarModelConfig.DefaultRimDiameter * 0.0254f +
+			float outerRadius = rimDiameter * CarModelConfig.Inch2Unit + (tireHeight / 50f) * tireWidth / 1000f;
+			float defaultYZ_Radius = CarModelConfig.DefaultRimDiameter * CarModelConfig.Inch2Unit +
 				(CarModelConfig.DefaultTireHeight / 50f) * CarModelConfig.DefaultTireWidth / 1000f;
 			float YZ_Scale = outerRadius / defaultYZ_Radius;
 

@@ -140,7 +140,7 @@ namespace CarModelSystem
             }
 
             float diameter = m_wheelModel.rimDiameter;
-            float relationalDiameter = (diameter * CarModelConfig.DefaultBrakeToRimSizeRatio * 0.0254f * 1000.0f) / CarModelConfig.DefaultBrakeRotorSize;
+            float relationalDiameter = (diameter * CarModelConfig.DefaultBrakeToRimSizeRatio * CarModelConfig.Inch2Unit * 1000.0f) / CarModelConfig.DefaultBrakeRotorSize;
             m_rotorTransform.localScale = new Vector3(relationalDiameter, relationalDiameter, relationalDiameter);
         }
 

@@ -116,7 +116,7 @@ namespace CarModelSystem
             m_tireWidth = tireWidth;
             m_tireHeight = tireHeight;
 
-            m_totalRadius = m_rimDiameter * 0.0254f * 0.5f + (m_tireWidth / 1000.0f) * (m_tireHeight / 100.0f);
+            m_totalRadius = m_rimDiameter * CarModelConfig.Inch2Unit * 0.5f + (m_tireWidth / 1000.0f) * (m_tireHeight / 100.0f);
 
             foreach (var part in partMap)
             {
@@ -198,7 +198,7 @@ namespace CarModelSystem
         public void ApplyDesc(float wheelTireDiscDiam, float wheelTireWidth, float wheelTireProfile)
         {
             var rimDiameter = wheelTireDiscDiam;                        // rimの直径(インチ)
-            var rimWidth = wheelTireWidth / 1000.0f * 39.37008f;
+            var rimWidth = wheelTireWidth / 1000.0f * CarModelConfig.Unit2Inch;
             var tireWidth = wheelTireWidth * 0.9f;                      // 接地部のゴムの幅?
             var tireHeight = wheelTireProfile;                          // 接地部のゴムの厚さ?
 

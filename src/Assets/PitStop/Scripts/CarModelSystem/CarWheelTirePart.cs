@@ -125,7 +125,7 @@ namespace CarModelSystem {
                 longDeformVec.Set(0.0f, 0.0f, 0.0f); // set to all zero
             }
 
-            float tire_rimRadius = m_wheelModel.rimDiameter * 0.0254f * 0.5f;
+            float tire_rimRadius = m_wheelModel.rimDiameter * CarModelConfig.Inch2Unit * 0.5f;
             float tire_tireInflatedHeight = (m_wheelModel.tireWidth / 1000.0f) * (m_wheelModel.tireHeight / 100.0f);
             float tire_radius = tire_rimRadius + tire_tireInflatedHeight;
 
@@ -136,31 +136,31 @@ namespace CarModelSystem {
             float tire_invTireInflatedHeight2 = 1.0f / (tire_tireInflatedHeight * 4.0f);
             float tire_invRimSizeToRadius = 1.0f / (tire_radius - tire_rimRadius);
 
-            m_tireMaterialParams[000].x = blendAmount * blendAmount * blendAmount; // compute co->to cubic, because patch length change v.s. deformation height change is non-linear
-            m_tireMaterialParams[000].y = tire_rimRadius;
-            m_tireMaterialParams[000].z = tire_tireInflatedHeight;
-            m_tireMaterialParams[000].w = deformedHeight;
-            m_tireMaterialParams[001].x = tire_invDiameter;
-            m_tireMaterialParams[001].y = tire_invTireInflatedHeight;
-            m_tireMaterialParams[001].z = tire_invTireInflatedHeight2;
-            m_tireMaterialParams[001].w = tire_invRimSizeToRadius;
+            m_tireMaterialParams[0].x = blendAmount * blendAmount * blendAmount; // compute co->to cubic, because patch length change v.s. deformation height change is non-linear
+            m_tireMaterialParams[0].y = tire_rimRadius;
+            m_tireMaterialParams[0].z = tire_tireInflatedHeight;
+            m_tireMaterialParams[0].w = deformedHeight;
+            m_tireMaterialParams[1].x = tire_invDiameter;
+            m_tireMaterialParams[1].y = tire_invTireInflatedHeight;
+            m_tireMaterialParams[1].z = tire_invTireInflatedHeight2;
+            m_tireMaterialParams[1].w = tire_invRimSizeToRadius;
 
-            m_tireMaterialParams[002].x = vertDeformPlane.normal.x;
-            m_tireMaterialParams[002].y = vertDeformPlane.normal.y;
-            m_tireMaterialParams[002].z = vertDeformPlane.normal.z;
-            m_tireMaterialParams[002].w = vertDeformPlane.distance;
+            m_tireMaterialParams[2].x = vertDeformPlane.normal.x;
+            m_tireMaterialParams[2].y = vertDeformPlane.normal.y;
+            m_tireMaterialParams[2].z = vertDeformPlane.normal.z;
+            m_tireMaterialParams[2].w = vertDeformPlane.distance;
 
-            m_tireMaterialParams[003].x = patchCnt.x;
-            m_tireMaterialParams[003].y = patchCnt.y;
-            m_tireMaterialParams[003].z = patchCnt.z;
+            m_tireMaterialParams[3].x = patchCnt.x;
+            m_tireMaterialParams[3].y = patchCnt.y;
+            m_tireMaterialParams[3].z = patchCnt.z;
 
-            m_tireMaterialParams[004].x = latDeformVec.x;
-            m_tireMaterialParams[004].y = latDeformVec.y;
-            m_tireMaterialParams[004].z = latDeformVec.z;
+            m_tireMaterialParams[4].x = latDeformVec.x;
+            m_tireMaterialParams[4].y = latDeformVec.y;
+            m_tireMaterialParams[4].z = latDeformVec.z;
 
-            m_tireMaterialParams[005].x = longDeformVec.x;
-            m_tireMaterialParams[005].y = longDeformVec.y;
-            m_tireMaterialParams[005].z = longDeformVec.z;
+            m_tireMaterialParams[5].x = longDeformVec.x;
+            m_tireMaterialParams[5].y = longDeformVec.y;
+            m_tireMaterialParams[5].z = longDeformVec.z;
         }
 
 
