@@ -294,7 +294,7 @@ namespace CarModelSystem
 					return true;
 				}
 			}
-			masterMaterialType = (TypeID)0u;
+			masterMaterialType = 0u;
 			maxLodLevel = 0;
 			return false;
 		}

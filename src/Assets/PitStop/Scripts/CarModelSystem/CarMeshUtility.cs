@@ -87,15 +87,15 @@ namespace CarModelSystem
 		{
 			if (property.componentIndex >= 0 &&
 				property.componentIndex < 4 &&
-				material.HasProperty((int)(MaterialProperty)property))
+				material.HasProperty((MaterialProperty)property))
 			{
-				Vector4 v = material.GetVector((int)(MaterialProperty)property);
+				Vector4 v = material.GetVector((MaterialProperty)property);
 				v[property.componentIndex] = value;
-				material.SetVector((int)(MaterialProperty)property, v);
+				material.SetVector((MaterialProperty)property, v);
 			}
 			else
 			{
-				material.SetFloat((int)(MaterialProperty)property, value);
+				material.SetFloat((MaterialProperty)property, value);
 			}
 		}
 
@@ -103,13 +103,13 @@ namespace CarModelSystem
 		{
 			if (property.componentIndex >= 0 && property.componentIndex < 4)
 			{
-				Vector4 v = material.GetVector((int)(MaterialProperty)property);
+				Vector4 v = material.GetVector((MaterialProperty)property);
 				v[property.componentIndex] = value;
-				material.SetVector((int)(MaterialProperty)property, v);
+				material.SetVector((MaterialProperty)property, v);
 			}
 			else
 			{
-				material.SetFloat((int)(MaterialProperty)property, value);
+				material.SetFloat((MaterialProperty)property, value);
 			}
 		}
 	}

@@ -97,9 +97,6 @@ namespace CarModelSystem
             {
                 m_caliperTransform = newObj;
                 Vector3 newPos = new Vector3();
-                newPos.x = 0;
-                newPos.y = 0;
-                newPos.z = 0;
                 if ((m_wheelModel.id & CarWheelID.RightSide) != 0)
                 {
                     m_caliperTransform.localRotation = Quaternion.AngleAxis(180f, Vector3.forward);

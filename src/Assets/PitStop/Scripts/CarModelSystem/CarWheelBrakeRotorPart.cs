@@ -79,9 +79,6 @@ namespace CarModelSystem
             {
                 m_rotorTransform = newObj;
                 Vector3 newPos = new Vector3();
-                newPos.x = 0;
-                newPos.y = 0;
-                newPos.z = 0;
                 if ((m_wheelModel.id & CarWheelID.RightSide) != 0)
                 {
                     m_rotorTransform.localRotation = Quaternion.AngleAxis(180f, Vector3.forward);

@@ -1,5 +1,4 @@
 using System;
-using MathfExtensions = Unity.Mathematics.math;
 using System.Collections.Generic;
 using UnityEngine;
 using static UnityEngine.Object;

@@ -325,7 +325,7 @@ namespace VinylSystem
                 }
                 else if (request.isDone)
                 {
-                    textureResource = new TextureResource { texture = (Texture)request.asset, lastUsageTime = CurrentTime };
+                    textureResource = new TextureResource { texture = request.asset, lastUsageTime = CurrentTime };
                     m_loadedTextures.Add(textureRequestElement.Key, textureResource);
                     m_completedTextureRequestList.Add(textureRequestElement.Key);
                 }

@@ -489,7 +489,7 @@ namespace VinylSystem
                 return default;
             }
             
-            return (Vector2) camera.WorldToScreenPoint(GetWorldSpacePositionOfEditingLayer());
+            return camera.WorldToScreenPoint(GetWorldSpacePositionOfEditingLayer());
         }
 
         public Vector2 GetScreenSpacePosition(Camera camera, VinylLayer layer)
@@ -500,7 +500,7 @@ namespace VinylSystem
                 return default;
             }
             
-            return (Vector2) camera.WorldToScreenPoint(GetWorldSpacePosition(layer));
+            return camera.WorldToScreenPoint(GetWorldSpacePosition(layer));
         }
 
         public void SetRotationToEditingLayer(Quaternion rotation)
@@ -654,10 +654,7 @@ namespace VinylSystem
 
         public static Vector3 GetPosition(ref Matrix4x4 m)
         {
-            var column = m.m03;
-            var column1 = m.m13;
-            var column2 = m.m23;
-            return new Vector3(column, column1, column2);
+            return new Vector3(m.m03, m.m13, m.m23);
         }
 
         public static Quaternion GetRotation(ref Matrix4x4 m)
